@@ -236,8 +236,7 @@ namespace lanroRen
         public static XmlDocument retornoArquivoConfiguracao()
         {
 
-            string d = Path.GetDirectoryName(Assembly.GetExecutingAssembly().GetName().CodeBase);
-            string assemblyFolder = d.Substring(6);
+            string assemblyFolder = Path.GetDirectoryName(new Uri(Assembly.GetExecutingAssembly().GetName().CodeBase).LocalPath);
             var endr = assemblyFolder + "\\config.aux";
 
             XmlDocument doc = new XmlDocument();
