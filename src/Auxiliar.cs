@@ -384,7 +384,7 @@ namespace lanroRen
                     int cont = 0;
                     string caminhoBase = string.Empty;
 
-                    foreach (ZipEntry en in fileZip)
+                    foreach (ZipEntry en in new System.Collections.Generic.List<ZipEntry>(fileZip))
                     {
                         if (en.FileName.IndexOf("ptxt") > 0 && cont == 0)
                         {
