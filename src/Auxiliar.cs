@@ -200,19 +200,28 @@ namespace lanroRen
         public static bool arquivoRepositorio(string diretorioPadrao, string nomeArquivo)
         {
             bool retorno = false;
-            string arquivo = diretorioPadrao.Trim()+"\\"+nomeArquivo;
+            string arquivo = diretorioPadrao.Trim()+Path.DirectorySeparatorChar+nomeArquivo;
 
             string[] arquivos = Directory.GetFiles(diretorioPadrao);
             foreach (string stArq in arquivos)
             {
                 if (stArq == arquivo)
                 {
-                    Process.Start(stArq);
+                    abreArquivo(stArq);
                     retorno = true;
                     break;
                 }
             }
             return retorno;
+        }
+
+        // Mono does not hand a document to the desktop's default program, so Unix asks xdg-open.
+        private static void abreArquivo(string arquivo)
+        {
+            if (Environment.OSVersion.Platform == PlatformID.Unix)
+                Process.Start("xdg-open", "\"" + arquivo + "\"");
+            else
+                Process.Start(arquivo);
         }
 
         public static bool gravaArquivoConfiguracao(XmlDocument config)
@@ -350,7 +359,7 @@ namespace lanroRen
             binWriter.Close();
             inFile.Close();
 
-            Process.Start(diretorio + "\\" + nomeArquivo);
+            abreArquivo(diretorio + Path.DirectorySeparatorChar + nomeArquivo);
             
         }
 
