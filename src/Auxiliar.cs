@@ -182,7 +182,7 @@ namespace lanroRen
             }
             else
             {
-                doc.Load("config.xml");
+                doc.Load(Path.GetDirectoryName(new Uri(Assembly.GetExecutingAssembly().GetName().CodeBase).LocalPath) + "\\config.xml");
             }
 
             XmlNode config = doc.SelectSingleNode("/Config/Aplicacao");
@@ -231,7 +231,8 @@ namespace lanroRen
             try
             {
                 string stCriptografado = Encrypt(config.InnerXml, true);
-                File.WriteAllText("config.aux", stCriptografado);
+                string assemblyFolder = Path.GetDirectoryName(new Uri(Assembly.GetExecutingAssembly().GetName().CodeBase).LocalPath);
+                File.WriteAllText(assemblyFolder + "\\config.aux", stCriptografado);
                 retorno = true;
             }
             catch
@@ -379,7 +380,7 @@ namespace lanroRen
                 }
                 else
                 {
-                    doc.Load("config.xml");
+                    doc.Load(Path.GetDirectoryName(new Uri(Assembly.GetExecutingAssembly().GetName().CodeBase).LocalPath) + "\\config.xml");
                 }
                 
                 XmlNode confRestauracao = doc.SelectSingleNode("/Config/Restauracao");

@@ -1,4 +1,6 @@
 using System;
+using System.IO;
+using System.Reflection;
 using System.Windows.Forms;
 using System.Xml;
 
@@ -21,7 +23,7 @@ namespace lanroRen
             {
                 config = new XmlDocument();
                 config.XmlResolver = null;
-                config.Load("config.xml");
+                config.Load(Path.GetDirectoryName(new Uri(Assembly.GetExecutingAssembly().GetName().CodeBase).LocalPath) + "\\config.xml");
             }
 
             txtSite.Text = config.SelectSingleNode("/Config/Aplicacao/@Site").Value;

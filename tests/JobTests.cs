@@ -70,7 +70,7 @@ namespace lanroRen.Tests
 
         public void Dispose()
         {
-            File.Delete("config.aux");
+            File.Delete(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "config.aux"));
             Directory.Delete(pasta, true);
         }
 
@@ -109,6 +109,8 @@ namespace lanroRen.Tests
         public void Janela_grava_configuracao_que_os_outros_modos_leem()
         {
             string restauro = Path.Combine(pasta, "restauro");
+            // Started from another folder, the window still reads and writes the settings beside lanroRen.exe.
+            Environment.CurrentDirectory = pasta;
             using (Form1 janela = new Form1())
             {
                 janela.Show();
