@@ -48,6 +48,8 @@ namespace lanroRen
             System.Text.Encoding enc = System.Text.Encoding.GetEncoding("utf-8");
             System.IO.StreamReader sr = new System.IO.StreamReader(str, enc);
             var strWsdl = sr.ReadToEnd();
+            sr.Close();
+            resp.Close();
             return strWsdl;
         }
 
@@ -69,6 +71,7 @@ namespace lanroRen
                 System.IO.StreamReader sr = new System.IO.StreamReader(fs);
                 char[] data = new char[fs.Length];
                 sr.ReadBlock(data, 0, (int)fs.Length);
+                sr.Close();
                 return new string(data);
             }
 
@@ -389,31 +392,32 @@ namespace lanroRen
 
                 if (!String.IsNullOrEmpty(diretorioDestiono))
                 {                    
-                    ZipFile fileZip = ZipFile.Read(fileName);
-
-                    int cont = 0;
-                    string caminhoBase = string.Empty;
-
-                    foreach (ZipEntry en in new System.Collections.Generic.List<ZipEntry>(fileZip))
+                    using (ZipFile fileZip = ZipFile.Read(fileName))
                     {
-                        if (en.FileName.IndexOf("ptxt") > 0 && cont == 0)
+                        int cont = 0;
+                        string caminhoBase = string.Empty;
+
+                        foreach (ZipEntry en in new System.Collections.Generic.List<ZipEntry>(fileZip))
                         {
-                            validaDestinoEntrada(diretorioDestiono, en.FileName);
-                            en.Extract(diretorioDestiono, ExtractExistingFileAction.OverwriteSilently);
-                            StreamReader objReader = new StreamReader(diretorioDestiono + "\\" + en.FileName);
-                            caminhoBase = objReader.ReadLine();
-                            objReader.Close();
-                        }
-                        else
-                        {
-                            if (!string.IsNullOrEmpty(caminhoBase))
+                            if (en.FileName.IndexOf("ptxt") > 0 && cont == 0)
                             {
-                                en.FileName = caminhoBase + en.FileName.Substring(caminhoBase.Length);
+                                validaDestinoEntrada(diretorioDestiono, en.FileName);
+                                en.Extract(diretorioDestiono, ExtractExistingFileAction.OverwriteSilently);
+                                StreamReader objReader = new StreamReader(diretorioDestiono + "\\" + en.FileName);
+                                caminhoBase = objReader.ReadLine();
+                                objReader.Close();
                             }
-                            validaDestinoEntrada(diretorioDestiono, en.FileName);
-                            en.Extract(diretorioDestiono, ExtractExistingFileAction.OverwriteSilently);
+                            else
+                            {
+                                if (!string.IsNullOrEmpty(caminhoBase))
+                                {
+                                    en.FileName = caminhoBase + en.FileName.Substring(caminhoBase.Length);
+                                }
+                                validaDestinoEntrada(diretorioDestiono, en.FileName);
+                                en.Extract(diretorioDestiono, ExtractExistingFileAction.OverwriteSilently);
+                            }
+                            cont++;
                         }
-                        cont++;
                     }
                 }
             }

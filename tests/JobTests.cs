@@ -30,9 +30,6 @@ namespace lanroRen.Tests
             int porta = ((IPEndPoint)livre.LocalEndpoint).Port;
             livre.Stop();
             Site = "http://127.0.0.1:" + porta;
-            // A run of the program calls the service once; WsdlFromUrl leaves its response open, and one
-            // test process makes several calls to the same host.
-            ServicePointManager.DefaultConnectionLimit = 10;
 
             string stubs = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs"));
             Environment.SetEnvironmentVariable("PATH", stubs + ":" + Environment.GetEnvironmentVariable("PATH"));
