@@ -185,7 +185,7 @@ namespace lanroRen
             }
             else
             {
-                doc.Load(Path.GetDirectoryName(new Uri(Assembly.GetExecutingAssembly().GetName().CodeBase).LocalPath) + "\\config.xml");
+                doc.Load(pastaPrograma() + "\\config.xml");
             }
 
             XmlNode config = doc.SelectSingleNode("/Config/Aplicacao");
@@ -234,8 +234,7 @@ namespace lanroRen
             try
             {
                 string stCriptografado = Encrypt(config.InnerXml, true);
-                string assemblyFolder = Path.GetDirectoryName(new Uri(Assembly.GetExecutingAssembly().GetName().CodeBase).LocalPath);
-                File.WriteAllText(assemblyFolder + "\\config.aux", stCriptografado);
+                File.WriteAllText(pastaPrograma() + "\\config.aux", stCriptografado);
                 retorno = true;
             }
             catch
@@ -246,10 +245,16 @@ namespace lanroRen
             return retorno;
         }
 
+        // The folder of lanroRen.exe, where config.xml ships and config.aux is kept.
+        public static string pastaPrograma()
+        {
+            return Path.GetDirectoryName(new Uri(Assembly.GetExecutingAssembly().GetName().CodeBase).LocalPath);
+        }
+
         public static XmlDocument retornoArquivoConfiguracao()
         {
 
-            string assemblyFolder = Path.GetDirectoryName(new Uri(Assembly.GetExecutingAssembly().GetName().CodeBase).LocalPath);
+            string assemblyFolder = pastaPrograma();
             var endr = assemblyFolder + "\\config.aux";
 
             XmlDocument doc = new XmlDocument();
@@ -383,7 +388,7 @@ namespace lanroRen
                 }
                 else
                 {
-                    doc.Load(Path.GetDirectoryName(new Uri(Assembly.GetExecutingAssembly().GetName().CodeBase).LocalPath) + "\\config.xml");
+                    doc.Load(pastaPrograma() + "\\config.xml");
                 }
                 
                 XmlNode confRestauracao = doc.SelectSingleNode("/Config/Restauracao");

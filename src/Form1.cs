@@ -1,6 +1,4 @@
 using System;
-using System.IO;
-using System.Reflection;
 using System.Windows.Forms;
 using System.Xml;
 
@@ -23,7 +21,7 @@ namespace lanroRen
             {
                 config = new XmlDocument();
                 config.XmlResolver = null;
-                config.Load(Path.GetDirectoryName(new Uri(Assembly.GetExecutingAssembly().GetName().CodeBase).LocalPath) + "\\config.xml");
+                config.Load(Auxiliar.pastaPrograma() + "\\config.xml");
             }
 
             txtSite.Text = config.SelectSingleNode("/Config/Aplicacao/@Site").Value;
