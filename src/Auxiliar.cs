@@ -377,7 +377,7 @@ namespace lanroRen
             string retorno = string.Empty;
             try
             {
-                string diretorioDestiono = string.Empty;
+                string diretorioDestino = string.Empty;
 
                 XmlDocument doc = new XmlDocument();
                 doc.XmlResolver = null;
@@ -393,9 +393,9 @@ namespace lanroRen
                 
                 XmlNode confRestauracao = doc.SelectSingleNode("/Config/Restauracao");
 
-                diretorioDestiono = confRestauracao.Attributes["Diretorio"].InnerText;
+                diretorioDestino = confRestauracao.Attributes["Diretorio"].InnerText;
 
-                if (!String.IsNullOrEmpty(diretorioDestiono))
+                if (!String.IsNullOrEmpty(diretorioDestino))
                 {                    
                     using (ZipFile fileZip = ZipFile.Read(fileName))
                     {
@@ -406,9 +406,9 @@ namespace lanroRen
                         {
                             if (en.FileName.IndexOf("ptxt") > 0 && cont == 0)
                             {
-                                validaDestinoEntrada(diretorioDestiono, en.FileName);
-                                en.Extract(diretorioDestiono, ExtractExistingFileAction.OverwriteSilently);
-                                StreamReader objReader = new StreamReader(diretorioDestiono + "\\" + en.FileName);
+                                validaDestinoEntrada(diretorioDestino, en.FileName);
+                                en.Extract(diretorioDestino, ExtractExistingFileAction.OverwriteSilently);
+                                StreamReader objReader = new StreamReader(diretorioDestino + "\\" + en.FileName);
                                 caminhoBase = objReader.ReadLine();
                                 objReader.Close();
                             }
@@ -418,8 +418,8 @@ namespace lanroRen
                                 {
                                     en.FileName = caminhoBase + en.FileName.Substring(caminhoBase.Length);
                                 }
-                                validaDestinoEntrada(diretorioDestiono, en.FileName);
-                                en.Extract(diretorioDestiono, ExtractExistingFileAction.OverwriteSilently);
+                                validaDestinoEntrada(diretorioDestino, en.FileName);
+                                en.Extract(diretorioDestino, ExtractExistingFileAction.OverwriteSilently);
                             }
                             cont++;
                         }
