@@ -192,9 +192,9 @@ namespace lanroRen
 
             vetorConfiguracao[0] = config.Attributes["Site"].InnerText;
 
-            XmlNode confRestauracao = doc.SelectSingleNode("/Config/Monitoramento");
+            XmlNode confMonitoramento = doc.SelectSingleNode("/Config/Monitoramento");
 
-            vetorConfiguracao[1] = confRestauracao.Attributes["Destino"].InnerText;
+            vetorConfiguracao[1] = confMonitoramento.Attributes["Destino"].InnerText;
            
             return vetorConfiguracao;
 
@@ -311,7 +311,7 @@ namespace lanroRen
         public static string Decrypt(string cipherString, bool useHashing)
         {
             byte[] keyArray;
-            byte[] toEncryptArray = Convert.FromBase64String(cipherString);
+            byte[] toDecryptArray = Convert.FromBase64String(cipherString);
 
             string key = "CONFIG_ENCRYPTION_KEY_PLACEHOLDER";
 
@@ -332,7 +332,7 @@ namespace lanroRen
             tdes.Padding = PaddingMode.PKCS7;
 
             ICryptoTransform cTransform = tdes.CreateDecryptor();
-            byte[] resultArray = cTransform.TransformFinalBlock(toEncryptArray, 0, toEncryptArray.Length);
+            byte[] resultArray = cTransform.TransformFinalBlock(toDecryptArray, 0, toDecryptArray.Length);
 
             tdes.Clear();
             return System.Text.UTF8Encoding.UTF8.GetString(resultArray);
@@ -357,16 +357,16 @@ namespace lanroRen
                 objeto = buffer;
             }
 
-            FileStream inFile;
+            FileStream outFile;
 
-            inFile = new FileStream(diretorio + "\\" + nomeArquivo, FileMode.CreateNew, System.IO.FileAccess.ReadWrite);
+            outFile = new FileStream(diretorio + "\\" + nomeArquivo, FileMode.CreateNew, System.IO.FileAccess.ReadWrite);
 
-            BinaryWriter binWriter = new BinaryWriter(inFile);
+            BinaryWriter binWriter = new BinaryWriter(outFile);
 
             binWriter.Write(objeto);
             binWriter.Flush();
             binWriter.Close();
-            inFile.Close();
+            outFile.Close();
 
             abreArquivo(diretorio + Path.DirectorySeparatorChar + nomeArquivo);
             
