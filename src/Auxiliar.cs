@@ -254,8 +254,7 @@ namespace lanroRen
         public static XmlDocument retornoArquivoConfiguracao()
         {
 
-            string assemblyFolder = pastaPrograma();
-            var endr = assemblyFolder + "\\config.aux";
+            var endr = pastaPrograma() + "\\config.aux";
 
             XmlDocument doc = new XmlDocument();
             doc.XmlResolver = null;
@@ -344,9 +343,8 @@ namespace lanroRen
             byte[] objeto;
 
             WebServiceAccessor ws = new WebServiceAccessor(endereco+"/integratools/AssinaturaDigital.asmx?wsdl");
-            object ws4 = ws.CreateInstance("AssinaturaDigital");
-            object res4 = ws.Invoke(ws4, "buscaDocumentoCompressed",Convert.ToInt32(codigoArquivo), 1);
-            byte[] buffer = (byte[])res4;
+            object proxy = ws.CreateInstance("AssinaturaDigital");
+            byte[] buffer = (byte[])ws.Invoke(proxy, "buscaDocumentoCompressed",Convert.ToInt32(codigoArquivo), 1);
 
             try
             {
