@@ -100,7 +100,7 @@ namespace lanroRen.Tests
             return caminho;
         }
 
-        // Job 1: the main window.
+        // The main window.
 
         [Fact]
         public void Janela_grava_configuracao_que_os_outros_modos_leem()
@@ -142,7 +142,7 @@ namespace lanroRen.Tests
             finally { Directory.Delete("config.aux"); }
         }
 
-        // Job 2: open an indexed document, as Program.Main joins the calls.
+        // Open an indexed document, as Program.Main joins the calls.
 
         [Fact]
         public void Indice_baixa_documento_ausente_e_depois_abre_do_repositorio()
@@ -177,7 +177,7 @@ namespace lanroRen.Tests
             Assert.False(File.Exists(Path.Combine(pasta, "999.pdf")));
         }
 
-        // Job 3: unpack an archive.
+        // Unpack an archive.
 
         [Fact]
         public void Descompactar_poe_o_caminho_base_do_ptxt_nas_entradas()
